@@ -47,8 +47,8 @@ namespace Pelsarix.HART
         /// </summary>
         public bool decode_next;
         /// <summary>
-        /// These flags are only cleared by resetReceive, which runs only when a delimiter arrives
-        /// while idle; callers poll them after each byte.
+        /// These flags are only cleared by resetReceive, which runs whenever a delimiter arrives;
+        /// callers poll them after each byte.
         /// </summary>
         public bool Hart_PDU_complete;
         public bool unsupported_version;
@@ -86,8 +86,8 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Feed every received byte here in order. A delimiter in any state except idle restarts
-        /// header parsing without clearing the PDU collected so far.
+        /// Feed every received byte here in order. A delimiter in any state clears the receive
+        /// state and restarts header parsing.
         /// </summary>
         public void OT4HStateMachine( byte new_byte )
         {
@@ -118,6 +118,7 @@ namespace Pelsarix.HART
         {
             if ( p == delimiter )
             {
+                resetReceive();
                 rxHeader.delimiter = delimiter;
                 rxHeader.check_sum = delimiter;
                 current_state = STATE_HEADER;
@@ -159,6 +160,7 @@ namespace Pelsarix.HART
         {
             if ( p == delimiter )
             {
+                resetReceive();
                 rxHeader.delimiter = delimiter;
                 rxHeader.check_sum = delimiter;
                 current_state = STATE_HEADER;
@@ -212,6 +214,7 @@ namespace Pelsarix.HART
             //should restart 
             if ( p == delimiter )
             {
+                resetReceive();
                 rxHeader.delimiter = delimiter;
                 rxHeader.check_sum = delimiter;
                 current_state = STATE_HEADER;
@@ -297,8 +300,8 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Bytes that arrive before a delimiter are dropped. Receive state is cleared here only, so
-        /// flags from the previous reply stay readable until the next frame starts.
+        /// Bytes that arrive before a delimiter are dropped. Receive state is cleared at each
+        /// delimiter, so flags from the previous reply stay readable until the next frame starts.
         /// </summary>
         private void OT4HIdle( byte p )
         {

@@ -220,6 +220,20 @@ namespace Pelsarix.HART.Tests
             } );
         }
 
+        [Fact]
+        public void MalformedReply_ThrowsAndTheNextReplyIsReadRight()
+        {
+            OnListener( ( hart, peer, port ) =>
+            {
+                byte[] bad = Controller.Frame( 1, 0, Convert.FromHexString( "06000002AABB" ), 0 );
+                bad[ bad.Length - 1 ]++;
+                Send( peer, bad, Controller.Frame( 1, 0, identity, 0 ) );
+                Assert.Throws<InvalidOT4HMessageException>( () => hart.Receive( out byte[] rx, out byte[] rxMessage, 2000 ) );
+                Assert.Equal( 1, hart.Receive( out byte[] rxGood, out byte[] rxMessageGood, 2000 ) );
+                Assert.Equal( identity[ 4.. ], rxGood );
+            } );
+        }
+
         #endregion Against a bare listener
     }
 }

@@ -50,6 +50,27 @@ namespace Pelsarix.HART.Tests
         }
 
         [Fact]
+        public void DelimiterAfterBadOrCutOffMessage_StartsAFreshReceive()
+        {
+            OT4H sender = new OT4H();
+            byte[] bad = sender.CreateMessage( Convert.FromHexString( "06000002AABB" ) );
+            bad[ bad.Length - 1 ]++;
+            byte[] goodPdu = Convert.FromHexString( "06010002CCDD" );
+            byte[] good = sender.CreateMessage( goodPdu );
+
+            OT4H receiver = new OT4H();
+            Assert.Throws<InvalidOT4HMessageException>( () => Feed( receiver, bad ) );
+            Feed( receiver, good );
+            Assert.True( receiver.correct_check_sum );
+            Assert.Equal( goodPdu, receiver.GetHartPDU() );
+
+            Feed( receiver, bad[ 0..10 ] );
+            Feed( receiver, good );
+            Assert.True( receiver.correct_check_sum );
+            Assert.Equal( goodPdu, receiver.GetHartPDU() );
+        }
+
+        [Fact]
         public void HartFrames_ShortAndLongCommandsAndParsedReplies()
         {
             HartMasterPDU pdu = new HartMasterPDU();
