@@ -103,7 +103,8 @@ namespace Pelsarix.HART.Tests
             {
                 Console.SetOut( console );
             }
-            Assert.Equal( "Array Length: 3" + Environment.NewLine + "Array Values: 0A, FF, 7E" + Environment.NewLine, output.ToString() );
+            // Contains: a finalizer elsewhere in the run may print too.
+            Assert.Contains( "Array Length: 3" + Environment.NewLine + "Array Values: 0A, FF, 7E" + Environment.NewLine, output.ToString() );
         }
     }
 }
