@@ -34,6 +34,9 @@ namespace Pelsarix.HART.Tests
         // Command 0 reply: 06, address 0, command 0, 14 bytes: status, 254, type, ..., device ID.
         private static readonly byte[] identity = Convert.FromHexString( "0600000E0000FEE25C0507010108000A0B0C" );
 
+        // Reply with response code 32, busy.
+        private static readonly byte[] busy = Convert.FromHexString( "060000022000" );
+
         #region Helpers
 
         /// <summary>
@@ -190,7 +193,6 @@ namespace Pelsarix.HART.Tests
         {
             OnListener( ( hart, peer, port ) =>
             {
-                byte[] busy = Convert.FromHexString( "060000022000" );
                 Send( peer, Controller.Frame( 2, 0, busy, 0 ) );
                 Assert.Equal( 2, hart.Receive( out byte[] rx, out byte[] rxMessage, 2000 ) );
 
@@ -213,7 +215,7 @@ namespace Pelsarix.HART.Tests
         {
             OnListener( ( hart, peer, port ) =>
             {
-                Send( peer, Controller.Frame( 2, 0, Convert.FromHexString( "060000022000" ), 0 ), Controller.Frame( 15, 0, new byte[ 0 ], 3 ), Controller.Frame( 1, 0, identity, 0 ) );
+                Send( peer, Controller.Frame( 2, 0, busy, 0 ), Controller.Frame( 15, 0, new byte[ 0 ], 3 ), Controller.Frame( 1, 0, identity, 0 ) );
                 Assert.Equal( 1, hart.ClearRxBacklog( out byte[] rx, out byte[] rxMessage, 2000 ) );
                 Assert.Equal( identity[ 4.. ], rx );
                 Assert.Equal( -20, hart.ClearRxBacklog( out rx, out rxMessage, 100 ) );

@@ -174,12 +174,7 @@ namespace Stubs
         /// </summary>
         private static byte[] Answer( int port, byte[] body )
         {
-            byte sum = delimiter;
-            for ( int i = 0; i < body.Length - 1; i++ )
-            {
-                sum += body[ i ];
-            }
-            if ( body[ 0 ] != 1 || sum != body[ body.Length - 1 ] )
+            if ( body[ 0 ] != 1 || CheckSum( body, body.Length - 1 ) != body[ body.Length - 1 ] )
             {
                 Console.WriteLine( "Port {0}: bad version or checksum, dropped", port );
                 return null;
@@ -221,12 +216,7 @@ namespace Stubs
                 body.Add( errorCode );
             }
             body.AddRange( pdu );
-            byte sum = delimiter;
-            foreach ( byte b in body )
-            {
-                sum += b;
-            }
-            body.Add( sum );
+            body.Add( CheckSum( body, body.Count ) );
 
             List<byte> wire = new List<byte> { delimiter };
             foreach ( byte b in body )
@@ -242,6 +232,19 @@ namespace Stubs
                 }
             }
             return wire.ToArray();
+        }
+
+        /// <summary>
+        /// The additive checksum of the first count bytes after the delimiter, seeded with it.
+        /// </summary>
+        private static byte CheckSum( IReadOnlyList<byte> body, int count )
+        {
+            byte sum = delimiter;
+            for ( int i = 0; i < count; i++ )
+            {
+                sum += body[ i ];
+            }
+            return sum;
         }
 
         /// <summary>
