@@ -82,6 +82,7 @@ namespace Pelsarix.HART
         {
             try
             {
+                udp.Dispose();
                 myTCPport.CloseStreams();
                 myTCPport.Dispose();
             }
@@ -471,12 +472,12 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// The text is padded with spaces to a multiple of 4 characters, then each 4 characters
-        /// become 3 bytes of 6-bit codes. "ABCDE" pads to 8 characters and gives 6 bytes.
+        /// The text is upper-cased and padded with spaces to a multiple of 4 characters, then each 4
+        /// characters become 3 bytes of 6-bit codes. "ABCDE" pads to 8 characters and gives 6 bytes.
         /// </summary>
         public void PackPAsc( ref byte[] txBuffer, string stringToPack, int index )
         {
-            byte[] bytesToPack = Encoding.ASCII.GetBytes( stringToPack );
+            byte[] bytesToPack = Encoding.ASCII.GetBytes( stringToPack.ToUpperInvariant() );
 
             int remainder = 4 - bytesToPack.Length % 4;
             if ( remainder != 4 )
@@ -741,7 +742,7 @@ namespace Pelsarix.HART
         {
             if ( numberOfBytes % 3 != 0 )
             {
-                throw new ArgumentException( "numberOfBytes", "numberOfBytes must be multiple of 3 or Packed ASCII cannot be unpacked." );
+                throw new ArgumentException( "numberOfBytes must be multiple of 3 or Packed ASCII cannot be unpacked.", "numberOfBytes" );
             }
 
             byte[] temp_bytes = UnpackBytes( rxBuffer, numberOfBytes, index );
@@ -873,8 +874,9 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Writes one big-endian 32-bit word at the given memory-map address; the packet grows from
-        /// 16 to 20 bytes as the data is added at offset 12.
+        /// Writes one big-endian 32-bit word at the given memory-map address. Byte 3 is 0x00, not the
+        /// block write's 0x10, and the word takes offset 12 in place of a length, so the datagram
+        /// stays 16 bytes.
         /// </summary>
         private void WriteMemMap( uint address, int data )
         {

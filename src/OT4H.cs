@@ -153,8 +153,8 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Collects decoded PDU bytes until HART_len of them have arrived. A HART_len of zero is
-        /// never matched here, because the count is compared only after each append.
+        /// Collects decoded PDU bytes until HART_len of them have arrived. A HART_len of zero skips
+        /// this state, because the count is compared only after each append.
         /// </summary>
         private void OT4HHart( byte p )
         {
@@ -278,12 +278,12 @@ namespace Pelsarix.HART
                         current_index++;
 
                         // Only message type 15 carries an error-code byte. Every other type goes
-                        // straight to the PDU with the error code forced to 0 and the index reset
-                        // to count PDU bytes.
+                        // straight to the PDU, or to the checksum when the length is 0, with the
+                        // error code forced to 0 and the index reset to count PDU bytes.
                         if ( current_index == 7 && rxHeader.message_type != 15)
                         {
                             rxHeader.error_code = 0;
-                            current_state = STATE_HART;
+                            current_state = rxHeader.HART_len == 0 ? STATE_CHECK_SUM : STATE_HART;
                             current_index = 0;
                         }
 

@@ -43,17 +43,16 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Reads until the 100 ms timeout or any other exception ends the loop, discarding stale
-        /// bytes, then puts the read timeout back to 2000 ms.
+        /// Reads until the end of the stream, the 100 ms timeout or any other exception ends the
+        /// loop, discarding stale bytes, then puts the read timeout back to 2000 ms.
         /// </summary>
         public void FlushInput()
         {
             try
             {
                 networkStream.ReadTimeout = 100;
-                while ( true )
+                while ( networkStream.ReadByte() >= 0 )
                 {
-                    networkStream.ReadByte();
                 }
             }
             catch ( Exception ) { }
@@ -68,9 +67,8 @@ namespace Pelsarix.HART
             try
             {
                 networkStream.ReadTimeout = 500;
-                while ( true )
+                while ( networkStream.ReadByte() >= 0 )
                 {
-                    networkStream.ReadByte();
                 }
             }
             catch ( Exception ) { }

@@ -195,6 +195,8 @@ namespace Pelsarix.HART.Tests
             {
                 Send( peer, Controller.Frame( 2, 0, busy, 0 ) );
                 Assert.Equal( 2, hart.Receive( out byte[] rx, out byte[] rxMessage, 2000 ) );
+                Send( peer, Controller.Frame( 2, 0, new byte[ 0 ], 0 ) );
+                Assert.Equal( 2, hart.Receive( out rx, out rxMessage, 2000 ) );
 
                 // FindDevices sends sequence ID 1 and waits past the busy reply for the next one.
                 Send( peer, Controller.Frame( 2, 1, busy, 0 ), Controller.Frame( 1, 1, identity, 0 ) );
