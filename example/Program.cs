@@ -28,7 +28,7 @@ namespace Example
                 // Command 18: tag (8 characters), descriptor (16 characters) and date.
                 DateTime today = DateTime.Today;
                 byte[] txHartData = new byte[ 0 ];
-                hart.PackPAsc( ref txHartData, args[ 1 ].ToUpperInvariant().PadRight( 8 ), 0 );
+                hart.PackPAsc( ref txHartData, args[ 1 ].PadRight( 8 ), 0 );
                 hart.PackPAsc( ref txHartData, "EXAMPLE DEVICE  ", 6 );
                 hart.PackDate( ref txHartData, (byte)today.Day, (byte)today.Month, (ushort)today.Year, 18 );
                 int result = hart.SendReceive( uniqueAddresses[ n ], 18, ref txHartData, out byte[] rxHartData, out byte[] rxMessage, 2000 );
