@@ -77,7 +77,7 @@ namespace Pelsarix.HART
 
             // The tx header keeps version 1 and message type 0 for every message; only the
             // sequence ID and length change per send.
-            txHeader.delimiter = 0x7E;
+            txHeader.delimiter = delimiter;
             txHeader.version = 1;
             txHeader.message_type = 0; 
             txHeader.sequenceID = 0;
