@@ -232,7 +232,7 @@ namespace Pelsarix.HART
             // Configuration slots sit at 96 bytes per module and 48 per channel, plus 4. The five
             // settings are written as consecutive big-endian 32-bit words.
             uint rxConfigIndex = Convert.ToUInt32( 0xF03A_9400 + (this._moduleNumber * ( 6 * 16 )) + ( this._channelNumber * ( 6 * 8 )) + 4 );
-            WriteMemMap( rxConfigIndex, (int)Config.masterType, (int)Config.retryLimit, (int)Config.burstMode, (int)Config.promiscuousMode, (int)Config.numberOfPreambles);
+            WriteMemMap( rxConfigIndex, Config.masterType, Config.retryLimit, Config.burstMode, Config.promiscuousMode, Config.numberOfPreambles);
         }
 
         #endregion Reset Hart Option Card
