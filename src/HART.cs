@@ -582,14 +582,12 @@ namespace Pelsarix.HART
 
         public byte UnpackU08( byte[] rxBuffer, int index )
         {
-            byte[] temp_unpacked08 = UnpackBytes( rxBuffer, 1, index );
-            return temp_unpacked08[ 0 ];
+            return UnpackBytes( rxBuffer, 1, index )[ 0 ];
         }
 
         public sbyte UnpackS08( byte[] rxBuffer, int index )
         {
-            byte[] temp_unpacked08 = UnpackBytes( rxBuffer, 1, index );
-            return unchecked( (sbyte)temp_unpacked08[ 0 ] );
+            return unchecked( (sbyte)UnpackBytes( rxBuffer, 1, index )[ 0 ] );
         }
 
         public UInt16 UnpackU16( byte[] rxBuffer, int index )
@@ -634,7 +632,7 @@ namespace Pelsarix.HART
         {
             byte[] temp_bytes = UnpackBytes( rxBuffer, 3, index );
 
-            byte front = new byte();
+            byte front = 0x00;
             if ( temp_bytes[ 0 ] >= 0x80 )
             {
                 front = 0xFF;

@@ -95,8 +95,7 @@ namespace Pelsarix.HART
             if (add_type == 0)
             {
                 delimiter = 0x02;
-                byte[] tmpByteCommand = { delimiter,tx_shortAdd[0], command, byteCount};
-                byteCommand = tmpByteCommand;
+                byteCommand = new byte[] { delimiter,tx_shortAdd[0], command, byteCount};
             }
             else
             {

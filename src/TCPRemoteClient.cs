@@ -109,8 +109,7 @@ namespace Pelsarix.HART
         {
             try
             {
-                int result = networkStream.ReadByte();
-                return result;
+                return networkStream.ReadByte();
             }
             catch ( IOException e )
             {
