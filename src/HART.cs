@@ -74,8 +74,8 @@ namespace Pelsarix.HART
 
             // Writes the chosen TCP port into this channel's memory-map slot, using 48 bytes per
             // module and 24 per channel. Module 1, channel 1 gives 0xF03A9400 + 48 + 24.
-            uint channel24 = Convert.ToUInt32( 0xF03A_9400 + ( this._moduleNumber * (3 * 16)) + ( this._channelNumber * (3 * 8)));
-            WriteMemMap( channel24, this._port);
+            uint portIndex = Convert.ToUInt32( 0xF03A_9400 + ( this._moduleNumber * (3 * 16)) + ( this._channelNumber * (3 * 8)));
+            WriteMemMap( portIndex, this._port);
         }
 
         public void Dispose()
@@ -257,13 +257,13 @@ namespace Pelsarix.HART
             {
                 txHartData = new byte[0];
                 address[ 0 ] = Convert.ToByte( add );
-                result = SendReceive( address, 0, ref txHartData, out rx, out byte[] o, timeout_ms );
+                result = SendReceive( address, 0, ref txHartData, out rx, out _, timeout_ms );
                 int i = 0;
                 // A busy reply (2) is followed by waiting for another reply without resending, at
                 // most 10 times.
                 while( result == 2 && i++ < retries)
                 {
-                    result = Receive( out rx, out byte[] o1, timeout_ms );
+                    result = Receive( out rx, out _, timeout_ms );
                 }
                 if ( result == 1 )
                 {
@@ -278,10 +278,10 @@ namespace Pelsarix.HART
         public void FindOneDevice( byte PollingAddress, out byte[] UniqueAddress )
         {
             UniqueAddress = new byte[0];
-            FindDevices( PollingAddress, PollingAddress, out byte[] PollingAddress2, out byte[][] UniqueAddress2 );
-            if( PollingAddress2.Length > 0 && PollingAddress2[0] == PollingAddress )
+            FindDevices( PollingAddress, PollingAddress, out byte[] pollingAddresses, out byte[][] uniqueAddresses );
+            if( pollingAddresses.Length > 0 && pollingAddresses[0] == PollingAddress )
             {
-                UniqueAddress = UniqueAddress2[0];
+                UniqueAddress = uniqueAddresses[0];
             }
         }
 

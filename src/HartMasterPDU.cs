@@ -100,8 +100,8 @@ namespace Pelsarix.HART
             else
             {
                 delimiter = 0x82;
-                byte[] ddelimiter = { delimiter };
-                byteCommand = Combine( ddelimiter, tx_longAdd);
+                byte[] delim = { delimiter };
+                byteCommand = Combine( delim, tx_longAdd);
                 byte[] bc = {command, byteCount};
                 byteCommand = Combine( byteCommand, bc );
             }
