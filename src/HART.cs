@@ -47,8 +47,8 @@ namespace Pelsarix.HART
             udpEndPoint = new IPEndPoint( IPAddress.Parse( address ), 2001 );
             udp = new UdpClient();
 
-            // Config is a field whose type is not declared here; these calls set its defaults and
-            // then write them to the controller before any traffic.
+            // These calls set Config's defaults and then write them to the controller before any
+            // traffic.
             Config.DefaultHartConfig();
             PointConfig();
         }
