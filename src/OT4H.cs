@@ -153,8 +153,8 @@ namespace Pelsarix.HART
         }
 
         /// <summary>
-        /// Collects decoded PDU bytes until HART_len of them have arrived. A HART_len of zero skips
-        /// this state, because the count is compared only after each append.
+        /// Collects decoded PDU bytes until HART_len of them have arrived. A HART_len of zero never
+        /// reaches this state: the header goes straight to the checksum.
         /// </summary>
         private void OT4HHart( byte p )
         {
